@@ -416,11 +416,6 @@ namespace Lorlevo.SPS2007.WebParts
         void Calendar_PreRender(object sender, EventArgs e)
         {
 
-            // Base pre-render logic still runs, because this handler is attached to PreRender
-            // rather than overriding OnPreRender.
-            base.OnPreRender(e);
-
-     
             // register css file
             string cssTag;
             // The key check keeps several instances on one page from emitting the stylesheet link
