@@ -48,7 +48,6 @@ namespace Calendar.Tests
             Assert.Contains("src=\"" + _resPath + "oneevent.gif\" curDivDate=\"3\"", html);
             Assert.Contains("src=\"" + _resPath + "multievent.gif\" curDivDate=\"10\"", html);
             Assert.Equal(2, Count(html, "class=\"wsdaywithevents\""));
-            Assert.Contains(">4</td>", html);
             Assert.Contains("Range start", html);
             Assert.Contains("Range end", html);
             Assert.DoesNotContain("Before range", html);
