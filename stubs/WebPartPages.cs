@@ -25,9 +25,6 @@ namespace Microsoft.SharePoint.WebPartPages
     {
         public WebPartStorageAttribute(Storage storage)
         {
-            this.Storage = storage;
         }
-
-        public Storage Storage { get; private set; }
     }
 }
