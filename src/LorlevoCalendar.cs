@@ -343,8 +343,9 @@ namespace Lorlevo.SPS2007.WebParts
             String sYear = System.DateTime.Today.Year.ToString();
 
             // First day of the current month. The month is padded to two digits because the exact
-            // format "MM" rejects "3" for March.
-            this.currentDate = DateTime.ParseExact("01/" + sMonth + "/" + sYear, "dd/MM/yyyy", null);
+            // format "MM" rejects "3" for March; the invariant culture reads "/" and the year as
+            // written, whatever the server's date separator and calendar.
+            this.currentDate = DateTime.ParseExact("01/" + sMonth + "/" + sYear, "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
 
 
             this.mCalendar = new System.Web.UI.WebControls.Calendar();

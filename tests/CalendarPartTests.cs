@@ -52,6 +52,18 @@ namespace Calendar.Tests
             Assert.Contains("Range end", html);
             Assert.DoesNotContain("Before range", html);
             Assert.DoesNotContain("After range", html);
+
+            // A server culture with another calendar (Thai Buddhist years) marks the same days.
+            this.mSite.Host.Culture = "th-TH";
+            try
+            {
+                html = this.mSite.Host.Get("", true, "");
+            }
+            finally
+            {
+                this.mSite.Host.Culture = null;
+            }
+            Assert.Equal(2, Count(html, "class=\"wsdaywithevents\""));
         }
 
         [Fact]

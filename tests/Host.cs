@@ -17,6 +17,12 @@ namespace Calendar.Tests
     public class Host : MarshalByRefObject
     {
         /// <summary>
+        /// The culture that the page runs in, as a site's regional settings set it; null keeps the
+        /// machine's.
+        /// </summary>
+        public string Culture { get; set; }
+
+        /// <summary>
         /// One part per entry of settings, each "Property=Value;...". A licensed page seeds each
         /// part's ViewState with the trial check's result, as a postback from a licensed page
         /// carries it.
@@ -26,6 +32,8 @@ namespace Calendar.Tests
             Page page = new Page();
             page.Init += delegate
             {
+                if (this.Culture != null)
+                    page.Culture = this.Culture;
                 HtmlForm form = new HtmlForm();
                 page.Controls.Add(form);
                 for (int i = 0; i < settings.Length; i++)
