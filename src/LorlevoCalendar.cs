@@ -69,7 +69,7 @@ namespace Lorlevo.SPS2007.WebParts
 
 
         /// <summary>
-        /// Opens a popup div. {0} is the day of the month and becomes the div id that a day cell's
+        /// Opens a popup div. {0} is the date as yyyyMMdd and becomes the div id that a day cell's
         /// curDivDate refers to, {1} is the header text. The indiv attributes and the mouse
         /// handlers are used by the client script.
         /// </summary>
@@ -91,8 +91,8 @@ namespace Lorlevo.SPS2007.WebParts
                                  "     <td indiv=\"1\"><a indiv=\"1\" alt='' class=\"wspopuptablelink\" href='{0}'>{2}</a></td><td indiv=\"1\" class=\"wspopuptablecell\"><a indiv=\"1\" alt='' class=\"wspopuptablelink\" href='{0}'>{1}</a></td>\r\n" +
                                  "</tr>";
         /// <summary>
-        /// Day cell markup. {0} and {2} both receive the day number, so curDivDate points at the
-        /// popup div whose id is that number.
+        /// Day cell markup. {0} receives the day number and {2} the date as yyyyMMdd, so curDivDate
+        /// points at the popup div of that date, not at one of another month with the same day.
         /// </summary>
         private const string _templateCalendar = "\r\n" +
                             "<span curDivDate=\"{2}\" title='' class=\"wsdaywithevents\" onmouseover=\"wsc_showmenu(this)\">{0}</span><input type=\"image\" title='' class=\"wsdayimage\" src=\"{1}\" curDivDate=\"{2}\" onmouseover=\"wsc_showmenu(this)\">\r\n";
@@ -392,11 +392,11 @@ namespace Lorlevo.SPS2007.WebParts
             {
                 e.Cell.VerticalAlign = VerticalAlign.Middle;
                 // One item shows the single-event image; two or more show the multi-event image.
-                e.Cell.Text = String.Format(_templateCalendar, e.Day.DayNumberText, _resPath + "oneevent.gif", e.Day.DayNumberText);
+                e.Cell.Text = String.Format(_templateCalendar, e.Day.DayNumberText, _resPath + "oneevent.gif", e.Day.Date.ToString("yyyyMMdd"));
             }
             else
             {
-                e.Cell.Text = String.Format(_templateCalendar, e.Day.DayNumberText, _resPath + "multievent.gif", e.Day.DayNumberText);
+                e.Cell.Text = String.Format(_templateCalendar, e.Day.DayNumberText, _resPath + "multievent.gif", e.Day.Date.ToString("yyyyMMdd"));
             }
 
         }
@@ -500,7 +500,7 @@ namespace Lorlevo.SPS2007.WebParts
                         }
                         else
                             sDate = dtCur.ToLongDateString();
-                        this.sbDivs.AppendFormat(_templatePrefix, dtCur.Day.ToString(), sDate);
+                        this.sbDivs.AppendFormat(_templatePrefix, dtCur.ToString("yyyyMMdd"), sDate);
                     }
 
 
@@ -516,7 +516,7 @@ namespace Lorlevo.SPS2007.WebParts
 
                     // The title is HTML-encoded before it goes into the link text.
                     this.sbDivs.AppendFormat(_templateRow,
-                                            "/Lists/" + this.mListName + "/DispForm.aspx?ID=" + item.ID,
+                                            item.ParentList.DefaultDisplayFormUrl + "?ID=" + item.ID,
                                             HttpUtility.HtmlEncode(Convert.ToString(item[this.mTitleField])),
                                             sTime);
 

@@ -83,12 +83,20 @@ namespace Microsoft.SharePoint
             this.Title = (string)list.Attribute("Title");
             this.DefaultViewUrl = (string)list.Attribute("DefaultViewUrl");
             this.Fields = new SPFieldCollection(list.Elements("Field"));
-            this.mItems = list.Elements("Item").Select(item => new SPListItem(item, this.Fields)).ToList();
+            this.mItems = list.Elements("Item").Select(item => new SPListItem(item, this)).ToList();
         }
 
         public string Title { get; private set; }
 
         public string DefaultViewUrl { get; private set; }
+
+        /// <summary>
+        /// The display form, in the list's folder beside its default view.
+        /// </summary>
+        public string DefaultDisplayFormUrl
+        {
+            get { return this.DefaultViewUrl.Substring(0, this.DefaultViewUrl.LastIndexOf('/')) + "/DispForm.aspx"; }
+        }
 
         public SPFieldCollection Fields { get; private set; }
 
@@ -197,13 +205,16 @@ namespace Microsoft.SharePoint
     {
         private readonly Dictionary<string, object> mValues;
 
-        internal SPListItem(XElement item, SPFieldCollection fields)
+        internal SPListItem(XElement item, SPList list)
         {
             this.ID = (int)item.Attribute("ID");
-            this.mValues = item.Attributes().ToDictionary(a => a.Name.LocalName, a => fields.Parse(a.Name.LocalName, a.Value));
+            this.ParentList = list;
+            this.mValues = item.Attributes().ToDictionary(a => a.Name.LocalName, a => list.Fields.Parse(a.Name.LocalName, a.Value));
         }
 
         public int ID { get; private set; }
+
+        public SPList ParentList { get; private set; }
 
         /// <summary>
         /// The item's value of the field; null when the item has none.

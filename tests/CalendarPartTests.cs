@@ -45,8 +45,8 @@ namespace Calendar.Tests
 
             string html = this.mSite.Host.Get("", true, "");
 
-            Assert.Contains("src=\"" + _resPath + "oneevent.gif\" curDivDate=\"3\"", html);
-            Assert.Contains("src=\"" + _resPath + "multievent.gif\" curDivDate=\"10\"", html);
+            Assert.Contains("src=\"" + _resPath + "oneevent.gif\" curDivDate=\"" + First.AddDays(2).ToString("yyyyMMdd") + "\"", html);
+            Assert.Contains("src=\"" + _resPath + "multievent.gif\" curDivDate=\"" + First.AddDays(9).ToString("yyyyMMdd") + "\"", html);
             Assert.Equal(2, Count(html, "class=\"wsdaywithevents\""));
             Assert.Contains("Range start", html);
             Assert.Contains("Range end", html);
@@ -74,17 +74,29 @@ namespace Calendar.Tests
 
             string html = this.mSite.Host.Get("", true, "ShowEndHour=True;DateFormat=Long");
 
-            Assert.Contains("<div id=5 ", html);
+            Assert.Contains("<div id=" + day.ToString("yyyyMMdd") + " ", html);
             Assert.Contains("class=\"wspopuptableheader\">" + day.ToLongDateString() + "</td>", html);
             string early = day.AddHours(8).AddMinutes(30).ToShortTimeString() + " - " + day.AddHours(9).AddMinutes(30).ToShortTimeString();
-            Assert.Contains("href='/Lists/Calendar/DispForm.aspx?ID=8'>" + early + "</a>", html);
-            Assert.Contains("href='/Lists/Calendar/DispForm.aspx?ID=7'>Late &amp; co</a>", html);
+            Assert.Contains("href='/sites/team/Lists/Calendar/DispForm.aspx?ID=8'>" + early + "</a>", html);
+            Assert.Contains("href='/sites/team/Lists/Calendar/DispForm.aspx?ID=7'>Late &amp; co</a>", html);
             Assert.True(html.IndexOf(">Early<") < html.IndexOf(">Late &amp; co<"));
 
             // Short dates by default; without the start time the time column stays empty.
             html = this.mSite.Host.Get("", true, "ShowStartHour=False");
             Assert.Contains("class=\"wspopuptableheader\">" + day.ToShortDateString() + "</td>", html);
-            Assert.Contains("href='/Lists/Calendar/DispForm.aspx?ID=8'></a>", html);
+            Assert.Contains("href='/sites/team/Lists/Calendar/DispForm.aspx?ID=8'></a>", html);
+
+            // The same day of the month in this month and the next: each day points at its own popup.
+            day = First.AddDays(2);
+            DateTime other = day.AddMonths(1);
+            this.mSite.Write(Item(1, "This month", day.AddHours(9)), Item(2, "Next month", other.AddHours(9)));
+            html = this.mSite.Host.Get("", true, "");
+            foreach (DateTime date in new[] { day, other })
+            {
+                string id = date.ToString("yyyyMMdd");
+                Assert.Contains("curDivDate=\"" + id + "\"", html);
+                Assert.Contains(date == day ? "This month" : "Next month", Regex.Match(html, "<div id=" + id + " .*?</div>", RegexOptions.Singleline).Value);
+            }
         }
 
         [Fact]
@@ -103,7 +115,7 @@ namespace Calendar.Tests
 
             Assert.Contains(">" + next.ToString("y") + "</td>", html);
             Assert.Contains("Next month", html);
-            Assert.Contains("oneevent.gif\" curDivDate=\"20\"", html);
+            Assert.Contains("oneevent.gif\" curDivDate=\"" + next.AddDays(19).ToString("yyyyMMdd") + "\"", html);
         }
 
         [Fact]
@@ -113,7 +125,7 @@ namespace Calendar.Tests
 
             string html = this.mSite.Host.Get("", true, "ShowListTitle=True;CalendarWidth=300;CalendarHeight=240");
 
-            Assert.Matches("<a class=\"wstitle\" href=\"/Lists/Calendar/AllItems.aspx\" style=\"[^\"]*width:300px;[^\"]*\">Calendar</a>", html);
+            Assert.Matches("<a class=\"wstitle\" href=\"/sites/team/Lists/Calendar/AllItems.aspx\" style=\"[^\"]*width:300px;[^\"]*\">Calendar</a>", html);
             Assert.Contains("height:240px;width:300px;", html);
         }
 
@@ -185,8 +197,8 @@ namespace Calendar.Tests
             this.mSite.Write(Item(1, "First", First.AddDays(2)), Item(2, "Second", First.AddDays(5)));
             html = this.mSite.Host.Get("", true, "StartHourField=Title");
             Assert.Contains(new InvalidCastException().Message, html);
-            Assert.Contains("curDivDate=\"3\"", html);
-            Assert.DoesNotContain("curDivDate=\"6\"", html);
+            Assert.Contains("curDivDate=\"" + First.AddDays(2).ToString("yyyyMMdd") + "\"", html);
+            Assert.DoesNotContain("curDivDate=\"" + First.AddDays(5).ToString("yyyyMMdd") + "\"", html);
             Assert.DoesNotContain("First", html);
         }
     }

@@ -30,7 +30,7 @@ namespace Calendar.Tests
         public void Write(params XElement[] items)
         {
             new XElement("Web",
-                new XElement("List", new XAttribute("Title", "Calendar"), new XAttribute("DefaultViewUrl", "/Lists/Calendar/AllItems.aspx"),
+                new XElement("List", new XAttribute("Title", "Calendar"), new XAttribute("DefaultViewUrl", "/sites/team/Lists/Calendar/AllItems.aspx"),
                     new XElement("Field", new XAttribute("Name", "Title")),
                     new XElement("Field", new XAttribute("Name", "EventDate"), new XAttribute("Type", "DateTime")),
                     new XElement("Field", new XAttribute("Name", "EndDate"), new XAttribute("Type", "DateTime")),
