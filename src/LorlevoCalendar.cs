@@ -710,6 +710,11 @@ namespace Lorlevo.SPS2007.WebParts
 
             this.Controls.Add(this.mCalendar);
 
+            // Added to the part, the calendar gets back the month that a postback's ViewState holds.
+            // Init built the data for the current month, so another month is built again here.
+            if (this.mCalendar.VisibleDate != DateTime.MinValue && this.mCalendar.VisibleDate != this.currentDate)
+                mCalendar_VisibleMonthChanged(this.mCalendar, new MonthChangedEventArgs(this.mCalendar.VisibleDate, this.currentDate));
+
         }
 
         /// <summary>

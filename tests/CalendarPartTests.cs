@@ -116,6 +116,12 @@ namespace Calendar.Tests
             Assert.Contains(">" + next.ToString("y") + "</td>", html);
             Assert.Contains("Next month", html);
             Assert.Contains("oneevent.gif\" curDivDate=\"" + next.AddDays(19).ToString("yyyyMMdd") + "\"", html);
+
+            // A later postback that doesn't change the month keeps that month's items marked.
+            html = this.mSite.Host.Get("__VIEWSTATE=" + HttpUtility.UrlEncode(Field(html, "__VIEWSTATE")) +
+                                       "&__EVENTVALIDATION=" + HttpUtility.UrlEncode(Field(html, "__EVENTVALIDATION")), true, "");
+            Assert.Contains(">" + next.ToString("y") + "</td>", html);
+            Assert.Contains("oneevent.gif\" curDivDate=\"" + next.AddDays(19).ToString("yyyyMMdd") + "\"", html);
         }
 
         [Fact]
