@@ -453,7 +453,7 @@ namespace Lorlevo.SPS2007.WebParts
             // the query covers 21 February to 15 April.
             SPListItemCollection events = GetMonthlyEvents(this.currentDate.AddDays(-8), this.currentDate.AddDays(45));
 
-            // A missing list yields no markup at all, and every day renders as a plain number.
+            // A missing list or field yields no markup at all, and every day renders as a plain number.
             if (events == null) return;
             if (events.Count == 0)
             {
@@ -545,7 +545,8 @@ namespace Lorlevo.SPS2007.WebParts
 
         /// <summary>
         /// Returns the items whose date field lies within the inclusive range, sorted by date and
-        /// then by the time field. Returns null when the list cannot be found by name.
+        /// then by the time field. Returns null when the list cannot be found by name, or lacks
+        /// either field.
         /// </summary>
         SPListItemCollection GetMonthlyEvents(DateTime startDate, DateTime endDate)
         {
@@ -572,6 +573,10 @@ namespace Lorlevo.SPS2007.WebParts
             string sHourField = this.mDateField;
             if (mShowStartHour)
                 sHourField = this.mStartHourField;
+
+            // A query on a field that the list lacks fails; CheckSettings reports the field.
+            if (!list.Fields.ContainsField(this.mDateField) || !list.Fields.ContainsField(sHourField))
+                return null;
 
             // Field names are escaped because they are inserted into the CAML query as XML
             // attribute values.
@@ -718,7 +723,7 @@ namespace Lorlevo.SPS2007.WebParts
         }
 
         /// <summary>
-        /// Checks that the list exists and that the configured title, start time and end time
+        /// Checks that the list exists and that the configured title, date, start time and end time
         /// fields are present. The time fields are checked only when their values are displayed.
         /// </summary>
         private string CheckSettings()
@@ -737,8 +742,8 @@ namespace Lorlevo.SPS2007.WebParts
             if (!list.Fields.ContainsField(this.mTitleField))
                 return "Title Field " + this.mTitleField + " not found!";
 
-            if (!list.Fields.ContainsField(this.mTitleField))
-                return "Title Field " + this.mTitleField + " not found!";
+            if (!list.Fields.ContainsField(this.mDateField))
+                return "Date Field " + this.mDateField + " not found!";
 
             if (this.mShowStartHour)
             {

@@ -108,6 +108,11 @@ namespace Microsoft.SharePoint
             XElement caml = XElement.Parse("<Query>" + query.Query + "</Query>");
             IEnumerable<SPListItem> items = this.mItems;
 
+            // As in SharePoint, a query that names a field the list lacks fails.
+            foreach (XElement fieldRef in caml.Descendants("FieldRef"))
+                if (!this.Fields.ContainsField((string)fieldRef.Attribute("Name")))
+                    throw new ArgumentException("Field " + (string)fieldRef.Attribute("Name") + " does not exist in list " + this.Title + ".");
+
             XElement where = caml.Element("Where");
             if (where != null)
                 items = items.Where(item => Matches(where.Elements().Single(), item));

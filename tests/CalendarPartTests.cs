@@ -138,6 +138,7 @@ namespace Calendar.Tests
         [Theory]
         [InlineData("ListName=Tasks", "List Tasks not found!")]
         [InlineData("TitleField=Subject", "Title Field Subject not found!")]
+        [InlineData("DateField=Start", "Date Field Start not found!")]
         [InlineData("StartHourField=Start", "Start Time Field Start not found!")]
         [InlineData("ShowEndHour=True;EndHourField=End", "End Time Field End not found!")]
         [InlineData("ShowStartHour=False;StartHourField=Start;ShowEndHour=True;EndHourField=End", null)]
