@@ -222,7 +222,7 @@ namespace Lorlevo.SPS2007.WebParts
         [WebBrowsableAttribute(true),
         Category("Lorlevo Calendar"),
         Description("End Time Field"),
-        DefaultValue("EventDate"),
+        DefaultValue(_endHourField),
         WebDisplayName("End Time Field"),
         Personalizable(true),
         WebPartStorage(Storage.Shared)]
