@@ -41,6 +41,12 @@ namespace Lorlevo.SPS2007.WebParts
         /// </summary>
         private const string _resPath = "/_wpresources/Calendar/1.0.0.0__b53260305f33423e/";
 
+        /// <summary>
+        /// Format of a popup div's id and of the curDivDate that points a day cell at it: the whole
+        /// date, so days of neighbouring months with the same number keep popups of their own.
+        /// </summary>
+        private const string _divIdFormat = "yyyyMMdd";
+
 
         private const string _listName = "Calendar";
         private const string _dateField = "EventDate";
@@ -69,8 +75,8 @@ namespace Lorlevo.SPS2007.WebParts
 
 
         /// <summary>
-        /// Opens a popup div. {0} is the date as yyyyMMdd and becomes the div id that a day cell's
-        /// curDivDate refers to, {1} is the header text. The indiv attributes and the mouse
+        /// Opens a popup div. {0} is the date in _divIdFormat and becomes the div id that a day
+        /// cell's curDivDate refers to, {1} is the header text. The indiv attributes and the mouse
         /// handlers are used by the client script.
         /// </summary>
         private const string _templatePrefix = "\r\n" +
@@ -91,8 +97,8 @@ namespace Lorlevo.SPS2007.WebParts
                                  "     <td indiv=\"1\"><a indiv=\"1\" alt='' class=\"wspopuptablelink\" href='{0}'>{2}</a></td><td indiv=\"1\" class=\"wspopuptablecell\"><a indiv=\"1\" alt='' class=\"wspopuptablelink\" href='{0}'>{1}</a></td>\r\n" +
                                  "</tr>";
         /// <summary>
-        /// Day cell markup. {0} receives the day number and {2} the date as yyyyMMdd, so curDivDate
-        /// points at the popup div of that date, not at one of another month with the same day.
+        /// Day cell markup. {0} receives the day number and {2} the date in _divIdFormat, so
+        /// curDivDate points at the popup div of that date.
         /// </summary>
         private const string _templateCalendar = "\r\n" +
                             "<span curDivDate=\"{2}\" title='' class=\"wsdaywithevents\" onmouseover=\"wsc_showmenu(this)\">{0}</span><input type=\"image\" title='' class=\"wsdayimage\" src=\"{1}\" curDivDate=\"{2}\" onmouseover=\"wsc_showmenu(this)\">\r\n";
@@ -392,11 +398,11 @@ namespace Lorlevo.SPS2007.WebParts
             {
                 e.Cell.VerticalAlign = VerticalAlign.Middle;
                 // One item shows the single-event image; two or more show the multi-event image.
-                e.Cell.Text = String.Format(_templateCalendar, e.Day.DayNumberText, _resPath + "oneevent.gif", e.Day.Date.ToString("yyyyMMdd"));
+                e.Cell.Text = String.Format(_templateCalendar, e.Day.DayNumberText, _resPath + "oneevent.gif", e.Day.Date.ToString(_divIdFormat));
             }
             else
             {
-                e.Cell.Text = String.Format(_templateCalendar, e.Day.DayNumberText, _resPath + "multievent.gif", e.Day.Date.ToString("yyyyMMdd"));
+                e.Cell.Text = String.Format(_templateCalendar, e.Day.DayNumberText, _resPath + "multievent.gif", e.Day.Date.ToString(_divIdFormat));
             }
 
         }
@@ -500,7 +506,7 @@ namespace Lorlevo.SPS2007.WebParts
                         }
                         else
                             sDate = dtCur.ToLongDateString();
-                        this.sbDivs.AppendFormat(_templatePrefix, dtCur.ToString("yyyyMMdd"), sDate);
+                        this.sbDivs.AppendFormat(_templatePrefix, dtCur.ToString(_divIdFormat), sDate);
                     }
 
 
