@@ -109,9 +109,9 @@ namespace Microsoft.SharePoint
             IEnumerable<SPListItem> items = this.mItems;
 
             // As in SharePoint, a query that names a field the list lacks fails.
-            foreach (XElement fieldRef in caml.Descendants("FieldRef"))
-                if (!this.Fields.ContainsField((string)fieldRef.Attribute("Name")))
-                    throw new ArgumentException("Field " + (string)fieldRef.Attribute("Name") + " does not exist in list " + this.Title + ".");
+            foreach (string name in caml.Descendants("FieldRef").Select(fieldRef => (string)fieldRef.Attribute("Name")))
+                if (!this.Fields.ContainsField(name))
+                    throw new ArgumentException("Field " + name + " does not exist in list " + this.Title + ".");
 
             XElement where = caml.Element("Where");
             if (where != null)
