@@ -602,7 +602,7 @@ namespace Lorlevo.SPS2007.WebParts
 
 
 
-        #region served rendering events
+        #region Rendering
 
         /// <summary>
         /// Renders the control to the specified HTML writer.
